@@ -339,7 +339,7 @@ namespace velrito.winclient.WindowsBrowserClient
 						"&isWebUI=" + "false";
 					
 					e.cancel = true;
-					ieControl.Navigate(newUrl);
+					ieControlKeepAlive.Navigate(newUrl);
 				}
 			}
 			catch (Exception ex)
@@ -662,6 +662,8 @@ namespace velrito.winclient.WindowsBrowserClient
 					}
 					if (refCount == 0)
 					{
+						// Mono raises Closing again from Application.Exit: let that pass
+						endSessionPending = true;
 						Application.Exit();
 					}
 					else
