@@ -45,6 +45,14 @@ static class Ui
 	public static WindowsBrowserClientForm Open(string page, string title = "Main") =>
 		Run(() => new WindowsBrowserClientForm(new[] { "-width=600", "-height=400", "-title=" + title, "-url=" + Page(page) }));
 
+	// A page that shows its window as the given tab and answers clientReload() through window.external.
+	public static string Shown(string title, int tab) =>
+		"window.navigate('internalcommand:setupWindow(500,300,\"" + title + "\"," + tab + ")');" +
+		"function clientReload() { window.external.setDropInfo('reloaded'); }";
+
+	// A page's navigation to an internal command.
+	public static void Command(WindowsBrowserClientForm form, string command) => Run(() => form.ieControl.Navigate("internalcommand:" + command));
+
 	// Writes a page whose body is the given script and returns its file URL.
 	public static string Page(string script)
 	{

@@ -45,8 +45,8 @@ public class ProgramTests
 	[Fact]
 	public void ClosingTheLastWindowEndsTheProgram()
 	{
-		string child = Path.GetFileName(new System.Uri(Ui.Page(WindowTests.Shown("Child", 2) + "window.navigate('internalcommand:closeWindow()');")).LocalPath);
-		string main = Ui.Page(WindowTests.Shown("Main", 1) +
+		string child = Path.GetFileName(new System.Uri(Ui.Page(Ui.Shown("Child", 2) + "window.navigate('internalcommand:closeWindow()');")).LocalPath);
+		string main = Ui.Page(Ui.Shown("Main", 1) +
 			"window.navigate('internalcommand:openWindow(\"" + child + "\",400,300,\"Child\",true,\"" + Ui.FolderUrl + "\",2)');" +
 			"window.navigate('internalcommand:closeWindow()');");
 		using (Process program = Program.StartCopy("-width=500 -height=300 -title=Main -url=" + main, out string folder))

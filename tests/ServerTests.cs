@@ -51,7 +51,7 @@ public class ServerTests
 	[Fact]
 	public void RequestOpensAWindowThatItsPageShowsAndAHiddenOneIsClosed()
 	{
-		Send("-action=open\r\n-url=" + Ui.Page(WindowTests.Shown("Requested", 11)) + "\r\n-width=500\r\n-height=300\r\n-title=Request\r\n-tabNumber=11\r\n");
+		Send("-action=open\r\n-url=" + Ui.Page(Ui.Shown("Requested", 11)) + "\r\n-width=500\r\n-height=300\r\n-title=Request\r\n-tabNumber=11\r\n");
 		Send("-action=open\n-url=" + Ui.Page("") + "\n-width=500\n-height=300\n-title=Hidden\n-tabNumber=12\n");
 		Ui.WaitFor(() => server.allWindows["11"] is WindowsBrowserClientForm shown && shown.Visible && shown.Text == "Requested");
 		Assert.False(Ui.Run(() => ((WindowsBrowserClientForm)server.allWindows["12"]).Visible));

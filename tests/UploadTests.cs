@@ -84,7 +84,7 @@ public class UploadTests
 				dialog.Controls.OfType<Button>().First(button => button.Text == "Open").PerformClick();
 			};
 			timer.Start();
-			WindowTests.Command(form, "appendAttachment()");
+			Ui.Command(form, "appendAttachment()");
 		});
 		AssertUploaded(form, seen);
 	}

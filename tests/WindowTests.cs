@@ -7,18 +7,11 @@ using Xunit;
 [Collection("jobs")]
 public class WindowTests
 {
-	// A page that shows its window as the given tab and answers clientReload() through window.external.
-	public static string Shown(string title, int tab) =>
-		"window.navigate('internalcommand:setupWindow(500,300,\"" + title + "\"," + tab + ")');" +
-		"function clientReload() { window.external.setDropInfo('reloaded'); }";
-
-	public static void Command(WindowsBrowserClientForm form, string command) => Ui.Run(() => form.ieControl.Navigate("internalcommand:" + command));
-
 	// Opens a new window from main by openWindow and waits for its page.
 	static WindowsBrowserClientForm OpenChild(WindowsBrowserClientForm main, int tab)
 	{
-		string name = Path.GetFileName(new System.Uri(Ui.Page(Shown("Child", tab))).LocalPath);
-		Command(main, "openWindow(\"" + name + "\",400,300,\"Child\",true,\"" + Ui.FolderUrl + "\"," + tab + ")");
+		string name = Path.GetFileName(new System.Uri(Ui.Page(Ui.Shown("Child", tab))).LocalPath);
+		Ui.Command(main, "openWindow(\"" + name + "\",400,300,\"Child\",true,\"" + Ui.FolderUrl + "\"," + tab + ")");
 		WindowsBrowserClientForm child = Ui.Run(() => (WindowsBrowserClientForm)main.allWindows[tab.ToString()]);
 		Ui.WaitFor(() => child.ieControl.Document != null);
 		return child;
@@ -27,7 +20,7 @@ public class WindowTests
 	[Fact]
 	public void SingleWindowFitsTheScreenAndIsShownByItsPage()
 	{
-		string url = Ui.Page(Shown("Shown", 1));
+		string url = Ui.Page(Ui.Shown("Shown", 1));
 		WindowsBrowserClientForm form = null;
 		Ui.Run(() =>
 		{
@@ -45,14 +38,14 @@ public class WindowTests
 	public void OpenWindowLoadsHereOrInANewRegisteredWindow()
 	{
 		File.WriteAllText(Path.Combine(Ui.Folder, "second.html"), "<script>window.external.setDropInfo('second');</script>");
-		WindowsBrowserClientForm main = Ui.Open(Shown("Main", 1));
+		WindowsBrowserClientForm main = Ui.Open(Ui.Shown("Main", 1));
 		Ui.WaitFor(() => main.Visible);
 
-		Command(main, "openWindow(\"second.html\",450,250,\"Second, here\",false,\"" + Ui.FolderUrl + "\",1)");
+		Ui.Command(main, "openWindow(\"second.html\",450,250,\"Second, here\",false,\"" + Ui.FolderUrl + "\",1)");
 		Assert.Equal("Second, here", Ui.Run(() => main.Text));
 		Ui.WaitFor(() => main.getDropInfo() == "second");
 
-		Command(main, "openWindow(\"second.html\",450,250,\"Second, new\",true,\"" + Ui.FolderUrl + "\",2)");
+		Ui.Command(main, "openWindow(\"second.html\",450,250,\"Second, new\",true,\"" + Ui.FolderUrl + "\",2)");
 		WindowsBrowserClientForm second = Ui.Run(() => (WindowsBrowserClientForm)main.allWindows["2"]);
 		Assert.True(Ui.Run(() => second.Visible));
 		Assert.Equal("Second, new", Ui.Run(() => second.Text));
@@ -62,8 +55,8 @@ public class WindowTests
 	[Fact]
 	public void CreatedWindowStaysHiddenUntilItsPageShowsIt()
 	{
-		WindowsBrowserClientForm main = Ui.Open(Shown("Main", 1));
-		string url = Ui.Page(Shown("Created", 3));
+		WindowsBrowserClientForm main = Ui.Open(Ui.Shown("Main", 1));
+		string url = Ui.Page(Ui.Shown("Created", 3));
 		WindowsBrowserClientForm created = null;
 		Ui.Run(() =>
 		{
@@ -89,22 +82,22 @@ public class WindowTests
 	{
 		WindowsBrowserClientForm main = Ui.Open("window.navigate('internalcommand:registerWindow(1)');");
 		WindowsBrowserClientForm child = OpenChild(main, 6);
-		Command(main, "reloadWindow(6)");
+		Ui.Command(main, "reloadWindow(6)");
 		Assert.Equal("reloaded", Ui.Run(() => child.getDropInfo()));
 
-		Command(main, "reloadWindow()");
+		Ui.Command(main, "reloadWindow()");
 		Assert.Contains("Exception (17)", Ui.ExceptionLog());
 	}
 
 	[Fact]
 	public void CloseWindowClosesTheTabsWindowAndTheOthersGoOn()
 	{
-		WindowsBrowserClientForm main = Ui.Open(Shown("Main", 1));
+		WindowsBrowserClientForm main = Ui.Open(Ui.Shown("Main", 1));
 		Ui.WaitFor(() => main.Visible);
 		WindowsBrowserClientForm child = OpenChild(main, 7);
 		object page = Ui.Run(() => main.ieControl.Document);
 
-		Command(main, "closeWindow(7)");
+		Ui.Command(main, "closeWindow(7)");
 		Assert.False(Ui.Run(() => main.allWindows.Contains("7") || child.Visible));
 		Assert.True(Ui.Run(() => main.Visible && main.ieControl.Document == page));
 		Assert.DoesNotContain("Exception (9)", Ui.ExceptionLog());
@@ -114,7 +107,7 @@ public class WindowTests
 	[Fact]
 	public void BrowserFillsTheWindowOnResize()
 	{
-		WindowsBrowserClientForm form = Ui.Open(Shown("Main", 1));
+		WindowsBrowserClientForm form = Ui.Open(Ui.Shown("Main", 1));
 		Ui.WaitFor(() => form.Visible);
 		Ui.Run(() => form.Size = new Size(700, 520));
 		Assert.Equal(Ui.Run(() => form.ClientSize + new Size(0, 5)), Ui.Run(() => form.ieControl.Size));

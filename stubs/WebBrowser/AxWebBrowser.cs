@@ -26,8 +26,13 @@ namespace AxSHDocVw
 
 	public class AxWebBrowser : Control, ISupportInitialize
 	{
-		readonly SynchronizationContext ui = SynchronizationContext.Current;
+		readonly SynchronizationContext ui;
 		readonly Thread owner = Thread.CurrentThread;
+
+		public AxWebBrowser()
+		{
+			ui = SynchronizationContext.Current;
+		}
 
 		public event DWebBrowserEvents2_BeforeNavigate2EventHandler BeforeNavigate2;
 		public event DWebBrowserEvents2_NavigateComplete2EventHandler NavigateComplete2;
