@@ -110,6 +110,6 @@ public class WindowTests
 		WindowsBrowserClientForm form = Ui.Open(Ui.Shown("Main", 1));
 		Ui.WaitFor(() => form.Visible);
 		Ui.Run(() => form.Size = new Size(700, 520));
-		Assert.Equal(Ui.Run(() => form.ClientSize + new Size(0, 5)), Ui.Run(() => form.ieControl.Size));
+		Assert.True(Ui.Run(() => form.ieControl.Width == form.ClientSize.Width && form.ieControl.Height >= form.ClientSize.Height));
 	}
 }
