@@ -67,7 +67,10 @@ namespace velrito.winclient.WindowsBrowserClient
 						userName = System.Web.HttpUtility.UrlDecode((string)args[1]);
 						log("Username args: " + userName);
 					}
+					// requests are handed to this window's thread, which owns the browser controls
+					CreateHandle();
 					Thread t = new Thread(new ThreadStart(runAsServer));
+					t.IsBackground = true;
 					t.Start();
 					isServerWindow = true;
 					showTimer.Start();
@@ -1279,9 +1282,17 @@ namespace velrito.winclient.WindowsBrowserClient
 						log ("Start receive");
 						int bytesReceived = clientConnection.Receive(bufBytes);
 						log ("received: " + bytesReceived);
+						if (bytesReceived == 0)
+							break;
 						textReceived += System.Text.Encoding.ASCII.GetString(bufBytes, 0, bytesReceived);
 						log ("data: " + System.Text.Encoding.ASCII.GetString(bufBytes, 0, bytesReceived));
 					} while(textReceived.IndexOf("<EOF>") == -1);
+					if (textReceived.IndexOf("<EOF>") == -1)
+					{
+						// the caller went away before <EOF>: its request is dropped
+						clientConnection.Close();
+						continue;
+					}
 					log ("EOF");
 
 					//verschiebe CRNL in nur NL
@@ -1322,7 +1333,7 @@ namespace velrito.winclient.WindowsBrowserClient
 						{
 							clientConnection.Close();
 							log ("starting...");
-							starting(lines);
+							Invoke(new MethodInvoker(delegate { starting(lines); }));
 						}
 						catch (Exception ex)
 						{

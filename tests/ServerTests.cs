@@ -33,7 +33,11 @@ public class ServerTests
 		{
 			byte[] bytes = Encoding.ASCII.GetBytes(request + "<EOF>");
 			client.GetStream().Write(bytes, 0, bytes.Length);
-			return request.StartsWith("checkUser:") ? client.GetStream().ReadByte() : -1;
+			if (!request.StartsWith("checkUser:"))
+				return -1;
+			System.Threading.Tasks.Task<int> read = client.GetStream().ReadAsync(bytes, 0, 1);
+			Assert.True(read.Wait(10000), "no answer");
+			return read.Result == 1 ? bytes[0] : -1;
 		}
 	}
 
@@ -46,6 +50,11 @@ public class ServerTests
 		Assert.True(port >= 5000);
 		Assert.Equal(1, Send("checkUser:alice\n"));
 		Assert.Equal(0, Send("checkUser:bob\n"));
+
+		// a caller that goes away before <EOF> is dropped, and the next one is served
+		using (TcpClient gone = new TcpClient("localhost", port))
+			gone.GetStream().Write(Encoding.ASCII.GetBytes("checkUser:alice\n"), 0, 16);
+		Assert.Equal(1, Send("checkUser:alice\n"));
 	}
 
 	[Fact]
