@@ -588,56 +588,56 @@ namespace velrito.winclient.WindowsBrowserClient
 		{	
 			try
 			{
-				char[] account = url.ToCharArray();
-				int anzeigeCount = account.Length;
-				bool inArray = false;
-				ArrayList aa = new ArrayList();
+				char[] chars = url.ToCharArray();
+				int count = chars.Length;
+				bool inQuotes = false;
+				ArrayList tokens = new ArrayList();
 				string token = "";
 				bool lastInsertQuote = false;
-				for (int i = 0; i < anzeigeCount; i++ )
+				for (int i = 0; i < count; i++ )
 				{
-					if (account[i] == '\"')
+					if (chars[i] == '\"')
 					{
-						if ((i > 0 && account[i - 1] != '\\') || i == 0)
+						if ((i > 0 && chars[i - 1] != '\\') || i == 0)
 						{
-							if (inArray == true)
+							if (inQuotes == true)
 							{
 								string trimToken = token.Trim();
 								if (trimToken.StartsWith("\""))
 									trimToken = trimToken.Substring(1, trimToken.Length -2);
-								aa.Add (trimToken);
+								tokens.Add (trimToken);
 								token = "";
 								lastInsertQuote = true;
 							}
-							inArray = !inArray; //falls beachtung des ersten und letzten Anfuehrungszeichens
+							inQuotes = !inQuotes; //falls beachtung des ersten und letzten Anfuehrungszeichens
 						}
 					}
-					else if (account[i] == ',' && inArray == false)
+					else if (chars[i] == ',' && inQuotes == false)
 					{
 						string trimToken = token.Trim();
 						if (trimToken.StartsWith("\""))
 							trimToken = trimToken.Substring(1, trimToken.Length -2);
 						if (!lastInsertQuote)
-							aa.Add (trimToken);
+							tokens.Add (trimToken);
 						lastInsertQuote = false;
 						token = "";
 					}
 					else
 					{
-						token += account[i];
+						token += chars[i];
 					}
 				}
 				if (token.Length != 0)
 				{
-					aa.Add(token.Trim());
+					tokens.Add(token.Trim());
 				}
-				anzeigeCount = aa.Count;
-				string[] arrConto = new string[anzeigeCount];
-				for (int i = 0; i < anzeigeCount; i++)
+				count = tokens.Count;
+				string[] result = new string[count];
+				for (int i = 0; i < count; i++)
 				{
-					arrConto[i] =  (string) aa[i];
+					result[i] =  (string) tokens[i];
 				}
-				return arrConto;
+				return result;
 			}
 			catch (Exception ex)
 			{
