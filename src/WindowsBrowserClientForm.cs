@@ -215,7 +215,7 @@ namespace velrito.winclient.WindowsBrowserClient
 			this.ieControl.OcxState = ((System.Windows.Forms.AxHost.State)(resources.GetObject("ieControl.OcxState")));
 			this.ieControl.Size = new System.Drawing.Size(300, 150);
 			this.ieControl.TabIndex = 0;
-			this.ieControl.BeforeNavigate2 += new AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2EventHandler(this.ieControl_BeforeNavigate2_1);
+			this.ieControl.BeforeNavigate2 += new AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2EventHandler(this.ieControl_BeforeNavigate2);
 			// 
 			// killTimer
 			// 
@@ -351,7 +351,7 @@ namespace velrito.winclient.WindowsBrowserClient
 			}
 		}
 
-		private void ieControl_BeforeNavigate2_1(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
+		private void ieControl_BeforeNavigate2(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
 		{
 			try
 			{
@@ -449,9 +449,9 @@ namespace velrito.winclient.WindowsBrowserClient
 						string height = parameter[2];
 						string title = parameter[3];
 						string newWindow = parameter[4];
-						string tmpUrl2 = parameter[5];
+						string baseUrl = parameter[5];
 						string tabNumber = parameter[6];
-						string targetUrl = tmpUrl2 + "/" + System.Web.HttpUtility.UrlEncode(newUrl);
+						string targetUrl = baseUrl + "/" + System.Web.HttpUtility.UrlEncode(newUrl);
 						log("tabNumber: " + tabNumber);
 						bool openNewWindow = Boolean.Parse(newWindow);
 						if (openNewWindow == false)
@@ -469,12 +469,12 @@ namespace velrito.winclient.WindowsBrowserClient
 							newPar[1] = "-height=" + height;
 							newPar[2] = "-url=" + targetUrl;
 							newPar[3] = "-title=" + title;
-							WindowsBrowserClientForm afc = new WindowsBrowserClientForm(newPar);
+							WindowsBrowserClientForm form = new WindowsBrowserClientForm(newPar);
 							if (callerForm == null)
-								afc.setCallerForm(this);
+								form.setCallerForm(this);
 							else
-								afc.setCallerForm(callerForm);
-							registerWindow(tabNumber, afc);
+								form.setCallerForm(callerForm);
+							registerWindow(tabNumber, form);
 						}
 					}
 					else if (tmpUrl.IndexOf("createWindow(") != -1)
@@ -493,15 +493,15 @@ namespace velrito.winclient.WindowsBrowserClient
 						newPar[1] = "-height=" + height;
 						newPar[2] = "-url=" + newUrl;
 						newPar[3] = "-title=" + title;
-						WindowsBrowserClientForm afc = new WindowsBrowserClientForm(newPar);
-						afc.ident = "createWindow: " + newUrl;
+						WindowsBrowserClientForm form = new WindowsBrowserClientForm(newPar);
+						form.ident = "createWindow: " + newUrl;
 						if (callerForm == null)
-							afc.setCallerForm(this);
+							form.setCallerForm(this);
 						else
-							afc.setCallerForm(callerForm);
-						registerWindow(tabNumber, afc, true);
-						afc.Show ();
-						afc.Visible = false;
+							form.setCallerForm(callerForm);
+						registerWindow(tabNumber, form, true);
+						form.Show ();
+						form.Visible = false;
 					}
 					else if (tmpUrl.IndexOf("setupWindow(") != -1)
 					{
@@ -762,11 +762,11 @@ namespace velrito.winclient.WindowsBrowserClient
 				WindowsBrowserClientForm tmpWindow = callerForm;
 				if (tmpWindow == null)
 					tmpWindow = this;
-				WindowsBrowserClientForm afc = (WindowsBrowserClientForm) tmpWindow.allWindows[tabNumber];
-				if (afc != null)
+				WindowsBrowserClientForm form = (WindowsBrowserClientForm) tmpWindow.allWindows[tabNumber];
+				if (form != null)
 				{
 					log ("Found the window: " + tabNumber);
-					afc.reloadWindow();
+					form.reloadWindow();
 				}
 			}
 			catch (Exception ex)
@@ -796,9 +796,9 @@ namespace velrito.winclient.WindowsBrowserClient
 				WindowsBrowserClientForm tmpWindow = callerForm;
 				if (tmpWindow == null)
 					tmpWindow = this;
-				WindowsBrowserClientForm afc = (WindowsBrowserClientForm) tmpWindow.allWindows[tabNumber];
-				if (afc != null)
-					afc.Close();
+				WindowsBrowserClientForm form = (WindowsBrowserClientForm) tmpWindow.allWindows[tabNumber];
+				if (form != null)
+					form.Close();
 			}
 			catch (Exception ex)
 			{
@@ -987,13 +987,13 @@ namespace velrito.winclient.WindowsBrowserClient
 						par.Add("inputFiles", parameter);
 					}
 
-					string[] listp = dropInfo.Split (',');
-					if (listp != null)
+					string[] pairs = dropInfo.Split (',');
+					if (pairs != null)
 					{
-						for (int i = 0, ac = listp.Length; i < ac; i++)
+						for (int i = 0, ac = pairs.Length; i < ac; i++)
 						{
-							string par2 = listp[i];
-							string[] param = par2.Split('=');
+							string pair = pairs[i];
+							string[] param = pair.Split('=');
 							log ("Additional Params: " + param[0] + "=" + param[1]);
 							par.Add(param[0], param[1]);
 						}
@@ -1035,7 +1035,7 @@ namespace velrito.winclient.WindowsBrowserClient
 		{
 			try
 			{
-				bool Result = false;
+				bool result = false;
 				if((e.AllowedEffect & System.Windows.Forms.DragDropEffects.Copy) == System.Windows.Forms.DragDropEffects.Copy)
 				{
 					System.Array data = e.Data.GetData(System.Windows.Forms.DataFormats.FileDrop) as System.Array;
@@ -1049,12 +1049,12 @@ namespace velrito.winclient.WindowsBrowserClient
 							{
 								string filepath = ((string[])data)[i];
 								dropFilenames.Add (filepath);
-								Result = true;
+								result = true;
 							}
 						}
 					}
 				}
-				return Result;
+				return result;
 			}
 			catch (Exception ex)
 			{
@@ -1217,13 +1217,13 @@ namespace velrito.winclient.WindowsBrowserClient
 						par.Add("inputFiles", parameter);
 					}
 
-					string[] listp = dropInfo.Split (',');
-					if (listp != null)
+					string[] pairs = dropInfo.Split (',');
+					if (pairs != null)
 					{
-						for (int i = 0, ac = listp.Length; i < ac; i++)
+						for (int i = 0, ac = pairs.Length; i < ac; i++)
 						{
-							string par2 = listp[i];
-							string[] param = par2.Split('=');
+							string pair = pairs[i];
+							string[] param = pair.Split('=');
 							log ("Additional Params: " + param[0] + "=" + param[1]);
 							par.Add(param[0], param[1]);
 						}
@@ -1309,9 +1309,9 @@ namespace velrito.winclient.WindowsBrowserClient
 						log ("line (" + i + "): " + lines[i]);
 						if (lines[i].StartsWith("checkUser:"))
 						{
-							string aussen = lines[i].Substring(10);
+							string checkedUser = lines[i].Substring(10);
 							log ("Checking user: " + this.userName + " == " + userName);
-							if (aussen.Equals(userName))
+							if (checkedUser.Equals(userName))
 							{
 								log ("Valid");
 								Byte[] bufBytes = {1};
