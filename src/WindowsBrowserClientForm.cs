@@ -60,7 +60,7 @@ namespace velrito.winclient.WindowsBrowserClient
 				//
 				InitializeComponent();
 			
-				if (((string)args[0]).Equals("server"))
+				if (args[0].Equals("server"))
 				{
 					if (args.Length > 1)
 					{
@@ -138,7 +138,7 @@ namespace velrito.winclient.WindowsBrowserClient
 							int ePos = args[i].Length;
 							int length = ePos - sPos;
 							log("sPos: " + sPos + ", ePos: " + length + ", length: " + ePos);
-							string value = (string) args[i].Substring(sPos, length);
+							string value = args[i].Substring(sPos, length);
 							log("readArgs: " + key + "=" + value);
 							par.Add(key, value);
 						}
@@ -534,12 +534,9 @@ namespace velrito.winclient.WindowsBrowserClient
 
 		private void resizeToScreen()
 		{
-			int availableWidth; // Screensize
-			int availableHeight;
-
 			Rectangle screenRectangle = Screen.GetWorkingArea(this);
-			availableWidth = screenRectangle.Width;
-			availableHeight = Screen.GetWorkingArea(this).Height -30;
+			int availableWidth = screenRectangle.Width;
+			int availableHeight = screenRectangle.Height - 30;
 			if (this.Width > availableWidth)
 				this.Width = availableWidth;
 			if (this.Height > availableHeight)
@@ -678,8 +675,7 @@ namespace velrito.winclient.WindowsBrowserClient
 						ieControl = null;
 						this.Dispose();
 						System.GC.Collect();
-						IntPtr MyHandle = GetCurrentProcess();
-						SetProcessWorkingSetSize(MyHandle,-1,-1);
+						SetProcessWorkingSetSize(GetCurrentProcess(), -1, -1);
 						e.Cancel = true;
 					}
 				}
@@ -844,10 +840,7 @@ namespace velrito.winclient.WindowsBrowserClient
 					{
 						System.IO.FileStream fs = System.IO.File.OpenWrite(path + "\\WindowsBrowserClient.log");
 						fs.Seek(fs.Length, System.IO.SeekOrigin.Begin);
-						Encoding encoding;
-						encoding = System.Text.Encoding.UTF8;
-						Byte[] bufBytes;
-						bufBytes = encoding.GetBytes(System.DateTime.Now + ": " + msg + "\n");
+						Byte[] bufBytes = Encoding.UTF8.GetBytes(System.DateTime.Now + ": " + msg + "\n");
 						fs.Write(bufBytes, 0, bufBytes.Length);
 						fs.Close();
 					}
@@ -866,12 +859,11 @@ namespace velrito.winclient.WindowsBrowserClient
 				string path = velrito.winclient.ClientExecuteUtils.ClientExecuteUtilsClass.getAppPath();
 				System.IO.FileStream fs = System.IO.File.OpenWrite (path + "\\WindowsBrowserClientException.log");
 				fs.Seek(fs.Length, System.IO.SeekOrigin.Begin);
-				ASCIIEncoding aCode = new ASCIIEncoding();
 				string buffer = msg + " " + e.Message + "\n" + e.StackTrace + "\n\nsource: " + e.Source + "\ntargetSite: " + e.TargetSite + "\n";
 				if (e.InnerException != null)
 					buffer += "\nInnerException: \n" + e.InnerException.Message + "\n" + e.InnerException.StackTrace + "\n\nsource: " + e.InnerException.Source + "\ntargetSite: " + e.InnerException.TargetSite + "\n";
-				Byte[] dateBytes = aCode.GetBytes(buffer + "\n\n");
-				fs.Write(dateBytes, 0, dateBytes.Length);
+				Byte[] bufBytes = Encoding.ASCII.GetBytes(buffer + "\n\n");
+				fs.Write(bufBytes, 0, bufBytes.Length);
 				fs.Close();
 			}
 			catch (Exception ex)
